@@ -202,7 +202,7 @@ public class AppTests
         Get<NotifyIcon>(app, "tray").ContextMenuStrip.Items[2].PerformClick(); Pump();
         Assert.That(core.Log, Has.Member("nativeCommand('quit')"));
         Assert.That(core.Log, Has.No.Member("nativeCommand('hide')"));
-        Assert.That(app.IsDisposed || !app.Visible);
+        Assert.That(app.IsDisposed);
     }
 
     [Test] public void SuspendSendsSleep()
