@@ -207,8 +207,9 @@ public class AppTests
 
     [Test] public void SuspendSendsSleep()
     {
-        typeof(DesktopApp).GetMethod("PowerChanged", Any).Invoke(app, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Resume) });
-        typeof(DesktopApp).GetMethod("PowerChanged", Any).Invoke(app, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Suspend) });
+        var powerChanged = typeof(DesktopApp).GetMethod("PowerChanged", Any);
+        powerChanged.Invoke(app, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Resume) });
+        powerChanged.Invoke(app, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Suspend) });
         Pump();
         Assert.That(core.Log, Is.EqualTo(new[] { "nativeCommand('sleep')" }));
     }
