@@ -171,6 +171,10 @@ public class AppTests
         bridge.Status("00:00", false, false, true, "");
         Get<Button>(app, "timerButton").PerformClick();
         Assert.That(app.Visible && !mini.Visible);
+        bridge.Mini(); Pump();
+        var shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+        typeof(Form).GetMethod("OnFormClosing", Any).Invoke(mini, new object[] { shutdown });
+        Assert.That(!shutdown.Cancel && !app.Visible);
     }
 
     [Test] public void PrintShowsThePrintDialog()

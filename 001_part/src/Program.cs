@@ -71,9 +71,9 @@ internal sealed class DesktopApp : Form
         timerButton.BackColor = Color.FromArgb(203,185,246);
         timerButton.Click += (s,e)=>{if(review)Restore(); else Command("toggle");};
         mini.Controls.Add(timerButton);
-        // Unless the app is exiting, closing the mini window only hides it and brings the main
-        // window back.
-        mini.FormClosing += (s,e)=>{if(!canExit){e.Cancel=true;mini.Hide();Restore();}};
+        // Unless the app is exiting, a user closing the mini window only hides it and brings the
+        // main window back; a logoff or shutdown goes through.
+        mini.FormClosing += (s,e)=>{if(!canExit && e.CloseReason==CloseReason.UserClosing){e.Cancel=true;mini.Hide();Restore();}};
 
         pulse.Interval=1000; pulse.Tick += (s,e)=>{
             // The page's tick functions are called from here only while the main window is hidden.
