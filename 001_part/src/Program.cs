@@ -11,11 +11,8 @@ using Microsoft.Win32;
 using System;
 using System.Drawing;
 using System.IO;
-
 using System.Reflection;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
-
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
